@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class BluetoothManager : MonoBehaviour
+{
+    public static BluetoothManager instance => _instance;
+
+    public string DeviceName;
+    public string ServiceUUID;
+    public string SubscribeCharacteristic;
+    public string WriteCharacteristic;
+    
+    private List<string> _devicesAddresses = new List<string>();
+    private static string _deviceAddress;
+
+
+    private static bool _isConnected = false;
+    private static bool _rxInProgress = false;
+    private static bool _previousWasESC = false;
+    private static bool _rxSuccessful = false;
+    private static int _rxDataIndex = 0;
+    private static int _rxDataLength = -1;
+    private static List<byte> _rxBluetooth;
+    private List<byte> dataToTransmit = new List<byte>();
+
+    /// <summary>
+    /// Frame markers on the link: a frame opens with startByte, closes with endByte, and escByte
+    /// makes the next byte literal even if it equals a marker.
+    /// </summary>
+    enum commScapeChars
+    {
+        startByte = 0x12,
+        endByte = 0x13,
+        escByte = 0x7D,
+    };
+
+    enum States
+    {
+        None,
+        Scan,
+        ScanRSSI,
+        Connect,
+        Subscribe,
+        Unsubscribe,
+        Disconnect,
+    }
+
+    // Use this for initialization
+    void Awake () {
+        return;
+    }
+
+    static void Reset()
+    {
+        _isConnected = false;
+        _deviceAddress = null;
+        _rxBluetooth = new List<byte>();
+        _rxInProgress = false;
+        _previousWasESC = false;
+        _rxSuccessful = false;
+        _rxDataIndex = 0;
+        _rxDataLength = -1;
+    }
+
+    static void SetState(States newState, float timeout)
+    {
+        return;
+    }
+
+    public void StartProcess()
+    {
+        return;
+    }
+
+    void Start()
+    {
+        return;
+    }
+
+    // Update is called once per frame
+    void Update()
+    {
+        return;
+    }
+
+    public bool isConnected()
+    {
+        return _isConnected;
+    }
+
+    #region Private functions
+
+    static BluetoothManager _instance = null;
+
+    string FullUUID(string uuid)
+    {
+        // Expands a 16-bit UUID onto the Bluetooth base UUID; "180D" becomes
+        // "0000180D-0000-1000-8000-00805f9b34fb".
+        return "0000" + uuid + "-0000-1000-8000-00805f9b34fb";
+    }
+
+    /// <summary>
+    /// Either side may be short or full form; the comparison ignores case.
+    /// </summary>
+    bool IsEqual(string uuid1, string uuid2)
+    {
+        if (uuid1.Length == 4)
+            uuid1 = FullUUID(uuid1);
+        if (uuid2.Length == 4)
+            uuid2 = FullUUID(uuid2);
+
+        return (uuid1.ToUpper().CompareTo(uuid2.ToUpper()) == 0);
+    }
+    #endregion
+
+    void processRxData(byte[] bytesToRead)
+    {
+        foreach (var byteToRead in bytesToRead)
+        {
+            // Bytes seen outside a frame are dropped until a startByte arrives.
+            if (_rxInProgress && !_previousWasESC)
+            {
+                if (byteToRead == (byte)commScapeChars.escByte)
+                {
+                    _previousWasESC = true;
+                }
+                else if (byteToRead == (byte)commScapeChars.endByte)
+                {
+                    _rxInProgress = false;
+                    _rxSuccessful = true;
+                }
+                else
+                {
+                    _rxBluetooth.Add(byteToRead);
+                    _rxDataIndex++;
+                    _rxDataLength++;
+                    _previousWasESC = false;
+                }
+            }
+            else if (_rxInProgress && _previousWasESC)
+            {
+                _rxBluetooth.Add(byteToRead);
+                _rxDataIndex++;
+                _rxDataLength++;
+                _previousWasESC = false;
+            }
+            else if (!_rxInProgress && (byteToRead == (byte)commScapeChars.startByte))
+            {
+                _rxInProgress = true;
+                _previousWasESC = false;
+                _rxDataIndex = 0;
+                _rxDataLength = 0;
+                _rxBluetooth.Clear();
+            }
+        }
+
+        // Do the checksum here:
+        if (_rxSuccessful)
+        {
+            int i = 0;
+            int checksum = 0;
+            for (i = 0; i < _rxDataLength-1; i++)
+            {
+                checksum += _rxBluetooth[i];
+            }
+
+            // With one byte or none there is nothing to average, so such a frame is always
+            // rejected.
+            if (_rxDataLength > 1)
+            {
+                checksum /= (_rxDataLength - 1);
+            }
+            else
+            {
+                checksum = 0;
+            }
+
+            if ( (_rxDataLength > 1) && (checksum == _rxBluetooth[_rxDataLength - 1]) )
+            {
+                CommManager.processCmd(_rxDataLength, _rxBluetooth);
+            }
+            else
+            {
+                Debug.Log("Bluetooth manager >> Wrong checksum.");
+            }
+            // Cleared so the same frame is not dispatched again on the next call.
+            _rxSuccessful = false;
+        }
+    }
+
+    public void sendDataToHardware(byte[] data)
+    {
+        return;
+    }
+
+    public void closeHWConnection()
+    {
+        int i = 0;
+        // Zeroes the spectrum bands so the display does not keep the last reading after
+        // disconnect.
+        for(i=0;i< StaticVars.cRTA_NUM_OF_BANDS;i++)
+        {
+            Persister.instance.rtaData[i] = 0;
+        }
+
+        SetState(States.Unsubscribe, 0.1f);
+
+        _deviceAddress = null;
+        _isConnected = false;
+    }
+
+    public void connectToPeripheral(int index)
+    {
+    }
+    #region Private functions
+
+    public void mustReconnectBluetoothInterface(bool state)
+    {
+    }
+
+    public void restartStateMachine()
+    {
+        SetState(States.None, 0);
+    }
+
+    #endregion
+}

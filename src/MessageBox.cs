@@ -1,0 +1,80 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// Modal confirmation dialog with up to two buttons; a button whose text is empty is hidden and the
+/// other is centred horizontally.
+/// </summary>
+public class MessageBox : MonoBehaviour {
+	public delegate void callbackFncs();
+	public Text messageToShow;
+	public Button rightButton;
+	public Button leftButton;
+	public Image background;
+
+	protected callbackFncs rightBtnCallback;
+	protected callbackFncs leftBtnCallback;
+	bool callLeftCallback;
+	bool callRightCallback;
+	
+
+	public void Show(string message, string leftBtnText, string rightBtnText) {
+		gameObject.SetActive(true);
+		messageToShow.text = message;
+
+		if (rightBtnText != "") {
+			rightButton.GetComponentInChildren<Text>().text = rightBtnText;
+			rightButton.gameObject.SetActive(true);
+		}
+		else {
+			rightButton.gameObject.SetActive(false);
+			// Only the left button's x moves to mid-screen; its y is kept, so this assumes
+			// screen-space positioning.
+			Vector3 tempLeftPos = new Vector3(Screen.width / 2, leftButton.transform.position.y);
+			leftButton.transform.position = tempLeftPos;
+		}
+
+		if (leftBtnText != "") {
+			leftButton.GetComponentInChildren<Text>().text = leftBtnText;
+			leftButton.gameObject.SetActive(true);
+		}
+		else {
+			leftButton.gameObject.SetActive(false);
+			// Takes the y from the left button, not the right one, so both buttons share one row
+			// height.
+			Vector3 tempRightPos = new Vector3(Screen.width / 2, leftButton.transform.position.y);
+			rightButton.transform.position = tempRightPos;
+		}
+
+	}
+
+	public void RightButtonOnPointerUp() {
+		// Hiding happens before the callback, so a callback that calls Show again leaves the
+		// dialog visible.
+		Hide();
+		// A callback runs only after its setter has been called; the flag is never cleared, so the
+		// delegate stays armed for later dialogs.
+		if (callRightCallback && rightBtnCallback != null)
+			rightBtnCallback();
+	}
+
+	 public void LeftButtonOnPointerUp() {
+		Hide();
+		if (callLeftCallback && leftBtnCallback != null)
+			leftBtnCallback ();
+	}
+
+	 public void Hide() {
+		gameObject.SetActive(false);
+	}
+
+	 public void setRightBtnDelegate(callbackFncs callback) {
+		rightBtnCallback = callback;
+		callRightCallback = true;
+	}
+
+	 public void setLeftBtnDelegate(callbackFncs callback) {
+		leftBtnCallback = callback;
+		callLeftCallback = true;
+	}
+}

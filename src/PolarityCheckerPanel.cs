@@ -1,0 +1,16 @@
+using UnityEngine;
+
+/// <summary>
+/// Placeholder component; the view selector toggles its GameObject active.
+/// </summary>
+public class PolarityCheckerPanel : MonoBehaviour {
+	// Use this for initialization
+	void Start () {
+		
+	}
+	
+	// Update is called once per frame
+	void Update () {
+		
+	}
+}
