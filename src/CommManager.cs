@@ -90,7 +90,7 @@ public class CommManager : MonoBehaviour
         // reply) or 0.025 s (without).
         _lastTimeCmdWasSent += Time.deltaTime;
 
-        if (USB_FTDI.instance != null)
+        if (BluetoothManager.instance != null)
         {
             switch (currentState)
             {
@@ -102,7 +102,7 @@ public class CommManager : MonoBehaviour
 
                 case States.WaitingForHWAlive:
                     {
-                        if (rxOneByte == (int)USB_FTDI.ConnectionSignals.deviceConnected)
+                        if (rxOneByte == (int)StaticVars.RESP_APP_HW_IS_ALIVE)
 						{
 							Persister.instance.hardwareIsAlive = true;
 							currentState = States.RequestAppData;
@@ -166,7 +166,7 @@ public class CommManager : MonoBehaviour
 						break;
 					}
 				    Debug.Log("CM- GET_APP_RECALL_RTA_MEMORY - memory: " + mIdx.ToString());
-                    sendDataToHardware( new byte[] { (byte)USB_FTDI.cmdComm.cmdGetMemoryChars, mIdx });
+                    sendDataToHardware( new byte[] { (byte)StaticVars.GET_APP_RECALL_RTA_MEMORY, mIdx });
                     mIdx++;
 					// Set to 3 s after each request.
 					_LMTimeout = 3f;
@@ -297,7 +297,7 @@ public class CommManager : MonoBehaviour
 
     public static void sendAppIsOnlineToHW()
     {
-        sendDataToHardware(new byte[] { (byte)USB_FTDI.cmdComm.cmdLCDisOnline }, true);
+        sendDataToHardware(new byte[] { (byte)StaticVars.CMD_APP_MOBILE_APP_IS_ONLINE }, true);
     }
 
     public static void processCmd(int _rxDataLength, 
@@ -310,7 +310,7 @@ public class CommManager : MonoBehaviour
 
             switch (cmdId)
             {
-                case (int)USB_FTDI.cmdComm.cmdReceivedSuccess:
+                case (int)StaticVars.CMD_MCU_RECEIVED_SUCCESS:
                     {
                         Debug.Log("CMD_MCU_RECEIVED_SUCCESS");
                         cmdReceivedSuccessfully = true;
@@ -319,7 +319,7 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-                case (int)USB_FTDI.cmdComm.cmdReceivedOnebyte:
+                case (int)StaticVars.CMD_MCU_SEND_ONE_BYTE:
                     {
                         // Needs a payload byte after the id.
                         rxOneByte = _rxData[1];
@@ -330,9 +330,9 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-                case (int)USB_FTDI.cmdComm.cmdMCUsendsData:
+                case (int)StaticVars.CMD_MCU_REAL_TIME_DATA:
                     {
-                        if ((USB_FTDI.instance.isConnected()) && (Persister.instance.hardwareIsAlive))
+                        if ((BluetoothManager.instance.isConnected()) && (Persister.instance.hardwareIsAlive))
                         {
                             commMainTimeout = 0;
 
@@ -369,7 +369,7 @@ public class CommManager : MonoBehaviour
                                         Persister.instance.oscData[i] = _rxData[counter++];
                                     }
                                 }
-                                else if ((Persister.instance.currentMode == StaticVars.Mode.manualEntry) ||
+                                else if ((Persister.instance.currentMode == StaticVars.Mode.voltageMeter) ||
                                          (Persister.instance.currentMode == StaticVars.Mode.SPLMeter) ||
                                          (Persister.instance.currentMode == StaticVars.Mode.polarity))
                                 {
@@ -438,7 +438,7 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-				case (int)USB_FTDI.cmdComm.cmdSendsFWVersion:
+				case (int)StaticVars.CMD_MCU_SEND_FIRMWARE_VERSION:
 					{
 						Persister.instance.txInProgress = false;
 						waitingForReplyFromHW = false;
@@ -487,7 +487,7 @@ public class CommManager : MonoBehaviour
 					}
 					break;
 
-                case (int)USB_FTDI.cmdComm.cmdSendsCalibrationDat:
+                case (int)StaticVars.CMD_MCU_DEVICE_DATA:
                     {
                         Persister.instance.txInProgress = false;
                         waitingForReplyFromHW = false;
@@ -525,7 +525,7 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-                case (int)USB_FTDI.cmdComm.cmdSendsRecallsRTAChars:
+                case (int)StaticVars.CMD_MCU_SEND_RTA_MEMORY:
                     Debug.Log("CM- CMD_MCU_SEND_RTA_MEMORY\n\r _rxData.Count = " + _rxData.Count.ToString() + "\n\r RTAmemory = " + _rxData[1].ToString() + "\n\r");
                     byte rtaMemory = _rxData[1];
                     // The payload must be longer than the band count, since band data starts at
@@ -674,7 +674,7 @@ public class CommManager : MonoBehaviour
             dataToResend = data;
             cmdReceivedSuccessfully = false;
             Persister.instance.txInProgress = true;
-            USB_FTDI.instance.sendDataToHardware(data);
+            BluetoothManager.instance.sendDataToHardware(data);
         }
         else
         {
@@ -697,7 +697,7 @@ public class CommManager : MonoBehaviour
         rxTwoBytes[0] = 0;
         rxTwoBytes[1] = 0;
 
-        USB_FTDI.instance.closeHWConnection();
+        BluetoothManager.instance.closeHWConnection();
         hardwareWentOffline = true;
         currentState = States.InitialState;
     }
@@ -714,17 +714,17 @@ public class CommManager : MonoBehaviour
 
     public static void sendResetHardwareCmd()
     {
-        sendDataToHardware(new byte[1]{(byte)USB_FTDI.cmdComm.cmdStop});
+        sendDataToHardware(new byte[1]{(byte)StaticVars.CMD_APP_RESET_CONNECTION});
     }
 
     private void getFirmwareVersionFromHW()
     {
-        sendDataToHardware(new byte[1] { (byte)USB_FTDI.cmdComm.cmdGetFWVersion });
+        sendDataToHardware(new byte[1] { (byte)StaticVars.GET_APP_FIRMWARE_VERSION });
     }
 
     private void getDeviceDataFromHW()
     {
-        sendDataToHardware(new byte[1] { (byte)USB_FTDI.cmdComm.cmdGetdeviceDat });
+        sendDataToHardware(new byte[1] { (byte)StaticVars.GET_APP_DEVICE_DATA });
     }
 
     /// <summary>
@@ -749,7 +749,7 @@ public class CommManager : MonoBehaviour
                 Debug.Log("checkFirmwareVersion() >> binaryFullPath: " + binaryFullPath);
 
 				// Now on binaryFullPath we have the full path, lets check if it matches the firmware version:
-				string[] splittedFileName = binaryFullPath.Split(new string[] { "\\" }, StringSplitOptions.None);
+				string[] splittedFileName = binaryFullPath.Split(new string[] { "\\", "/" }, StringSplitOptions.None);
                 
 				// Get the last line:
 				string[] splittedFirmwareVersion = splittedFileName[splittedFileName.Length - 1].Split(new string[] { "_" }, StringSplitOptions.None);

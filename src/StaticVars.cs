@@ -87,6 +87,7 @@ public class StaticVars {
 	/// 30 ISO centres times 4 slots per band; file and interpolation code assume multiples of 4.
 	/// </summary>
 	public const int cMaxNumRTABands = 120;
+	public const int cRTA_NUM_OF_BANDS = cMaxNumRTABands;
 	/// <summary>
 	/// One nominal centre per four slots, zeros in between; length must equal cMaxNumRTABands.
 	/// </summary>
@@ -125,6 +126,7 @@ public class StaticVars {
 
 	//Oscilloscope
 	public const int cMaxNumScopePoints = 1024;
+	public const int cOSC_DATA_SIZE = cMaxNumScopePoints;
 
 	//Oscillator
 	public const float cOscillatorMaxFreq = 20000f;
