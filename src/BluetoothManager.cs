@@ -23,6 +23,8 @@ public class BluetoothManager : MonoBehaviour
     private static int _rxDataLength = -1;
     private static List<byte> _rxBluetooth;
     private List<byte> dataToTransmit = new List<byte>();
+    private static States _state = States.None;
+    private static float _timeout = 0f;
 
     /// <summary>
     /// Frame markers on the link: a frame opens with startByte, closes with endByte, and escByte
@@ -48,7 +50,7 @@ public class BluetoothManager : MonoBehaviour
 
     // Use this for initialization
     void Awake () {
-        return;
+        _instance = this;
     }
 
     static void Reset()
@@ -65,23 +67,105 @@ public class BluetoothManager : MonoBehaviour
 
     static void SetState(States newState, float timeout)
     {
-        return;
+        _state = newState;
+        _timeout = timeout;
     }
 
     public void StartProcess()
     {
-        return;
+        Reset();
+        BluetoothLEHardwareInterface.Initialize(true, false, () =>
+        {
+            SetState(States.Scan, 0.1f);
+        }, (error) =>
+        {
+            Debug.Log("Bluetooth manager >> Error: " + error);
+        });
     }
 
     void Start()
     {
-        return;
+        StartProcess();
     }
 
     // Update is called once per frame
     void Update()
     {
-        return;
+        // A state runs once, when its timeout has run out.
+        if (_state != States.None)
+        {
+            _timeout -= Time.deltaTime;
+            if (_timeout <= 0f)
+            {
+                States state = _state;
+                _state = States.None;
+                runState(state);
+            }
+        }
+
+        // Pending frames go out in pieces of at most 20 bytes, the size of one write.
+        while (dataToTransmit.Count > 0)
+        {
+            int length = Math.Min(20, dataToTransmit.Count);
+            byte[] piece = dataToTransmit.GetRange(0, length).ToArray();
+            dataToTransmit.RemoveRange(0, length);
+            BluetoothLEHardwareInterface.WriteCharacteristic(_deviceAddress, ServiceUUID, WriteCharacteristic, piece, length, true, null);
+        }
+    }
+
+    void runState(States state)
+    {
+        switch (state)
+        {
+            case States.Scan:
+                _devicesAddresses.Clear();
+                BluetoothLEHardwareInterface.ScanForPeripheralsWithServices(null, (address, name) =>
+                {
+                    if (name == DeviceName && !_devicesAddresses.Contains(address))
+                        _devicesAddresses.Add(address);
+                });
+                break;
+
+            case States.Connect:
+                BluetoothLEHardwareInterface.ConnectToPeripheral(_deviceAddress, null, null, (address, serviceUUID, characteristicUUID) =>
+                {
+                    if (IsEqual(serviceUUID, ServiceUUID) && IsEqual(characteristicUUID, SubscribeCharacteristic))
+                        SetState(States.Subscribe, 0.1f);
+                });
+                break;
+
+            case States.Subscribe:
+                BluetoothLEHardwareInterface.SubscribeCharacteristicWithDeviceAddress(_deviceAddress, ServiceUUID, SubscribeCharacteristic, null, (address, characteristic, bytes) =>
+                {
+                    processRxData(bytes);
+                });
+                _isConnected = true;
+                // CommManager resets the unit until it answers alive.
+                CommManager.currentState = CommManager.States.WaitingForHWAlive;
+                break;
+
+            case States.Unsubscribe:
+                BluetoothLEHardwareInterface.UnSubscribeCharacteristic(_deviceAddress, ServiceUUID, SubscribeCharacteristic, null);
+                SetState(States.Disconnect, 0.1f);
+                break;
+
+            case States.Disconnect:
+                BluetoothLEHardwareInterface.DisconnectPeripheral(_deviceAddress, (address) =>
+                {
+                    Reset();
+                    if (CommManager.mustReconnectHardware)
+                        SetState(States.Scan, 0.5f);
+                });
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Addresses of the units found by the last scan.
+    /// </summary>
+    public List<string> devicesAddresses()
+    {
+        return _devicesAddresses;
     }
 
     public bool isConnected()
@@ -191,7 +275,23 @@ public class BluetoothManager : MonoBehaviour
 
     public void sendDataToHardware(byte[] data)
     {
-        return;
+        int checksum = 0;
+        dataToTransmit.Add((byte)commScapeChars.startByte);
+        foreach (byte dataByte in data)
+        {
+            addEscaped(dataByte);
+            checksum += dataByte;
+        }
+        // The checksum is the average of the data bytes, as processRxData checks it.
+        addEscaped((byte)(checksum / data.Length));
+        dataToTransmit.Add((byte)commScapeChars.endByte);
+    }
+
+    void addEscaped(byte dataByte)
+    {
+        if (dataByte == (byte)commScapeChars.startByte || dataByte == (byte)commScapeChars.endByte || dataByte == (byte)commScapeChars.escByte)
+            dataToTransmit.Add((byte)commScapeChars.escByte);
+        dataToTransmit.Add(dataByte);
     }
 
     public void closeHWConnection()
@@ -204,19 +304,23 @@ public class BluetoothManager : MonoBehaviour
             Persister.instance.rtaData[i] = 0;
         }
 
+        // The address is cleared by Reset once the disconnect has reached the unit.
         SetState(States.Unsubscribe, 0.1f);
 
-        _deviceAddress = null;
         _isConnected = false;
     }
 
     public void connectToPeripheral(int index)
     {
+        BluetoothLEHardwareInterface.StopScan();
+        _deviceAddress = _devicesAddresses[index];
+        SetState(States.Connect, 0.5f);
     }
     #region Private functions
 
     public void mustReconnectBluetoothInterface(bool state)
     {
+        CommManager.mustReconnectHardware = state;
     }
 
     public void restartStateMachine()
