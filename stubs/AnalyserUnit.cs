@@ -35,8 +35,6 @@ public class AnalyserUnit
     public bool online;
     public byte[][] memories = Enumerable.Range(0, 8).Select(_ => new byte[120]).ToArray();
     public byte[] firmwareImage;
-    /// <summary>Every command taken, in order.</summary>
-    public List<byte[]> received = new List<byte[]>();
 
     readonly List<byte> rx = new List<byte>();
     readonly List<byte> tx = new List<byte>();
@@ -80,7 +78,6 @@ public class AnalyserUnit
 
     void Command(byte[] cmd)
     {
-        received.Add(cmd);
         switch (cmd[0])
         {
             case 0x00: // reset: alive
