@@ -62,8 +62,8 @@ public static class Host
         if (go.GetComponent<Text>() is Text text) line += ": \"" + text.text + "\"";
         if (go.GetComponent<Dropdown>() is Dropdown dropdown) line += ": [" + dropdown.captionText.text + "]";
         if (go.GetComponent<Toggle>() is Toggle toggle) line += toggle.isOn ? ": on" : ": off";
-        if (go.GetComponent<Image>() is Image image && image.sprite != null) line += " sprite=" + image.sprite.name;
-        if (go.GetComponent<Image>() is Image highlight && highlight.color == StaticVars.UI_BLUE) line += " (selected)";
+        if (go.GetComponent<Image>() is Image image)
+            line += (image.sprite != null ? " sprite=" + image.sprite.name : "") + (image.color == StaticVars.UI_BLUE ? " (selected)" : "");
         output.WriteLine(line);
         if (go.GetComponent<Dropdown>() == null)
             foreach (Transform child in t) Show(child, depth + 1, output);
