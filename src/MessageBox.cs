@@ -23,8 +23,8 @@ public class MessageBox : MonoBehaviour {
 		messageToShow.text = message;
 
 		if (rightBtnText != "") {
-			rightButton.GetComponentInChildren<Text>().text = rightBtnText;
 			rightButton.gameObject.SetActive(true);
+			rightButton.GetComponentInChildren<Text>().text = rightBtnText;
 		}
 		else {
 			rightButton.gameObject.SetActive(false);
@@ -35,8 +35,8 @@ public class MessageBox : MonoBehaviour {
 		}
 
 		if (leftBtnText != "") {
-			leftButton.GetComponentInChildren<Text>().text = leftBtnText;
 			leftButton.gameObject.SetActive(true);
+			leftButton.GetComponentInChildren<Text>().text = leftBtnText;
 		}
 		else {
 			leftButton.gameObject.SetActive(false);

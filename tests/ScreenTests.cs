@@ -86,6 +86,27 @@ public class ScreenTests
     }
 
     [Fact]
+    public void MessageBoxShowsOneThenTwoButtonsEachWithItsCallback()
+    {
+        App.Start();
+        var box = UnityEngine.Object.Instantiate(App.Find<CommManager>("Managers").messageBoxPrefab);
+        string called = "";
+        box.setLeftBtnDelegate(() => called += "left ");
+        box.setRightBtnDelegate(() => called += "right");
+
+        box.Show("One", "OK", "");
+        Assert.Null(GameObject.Find("RightButton"));
+        App.Do("click LeftButton");
+        box.Show("Two", "No", "Yes");
+        Assert.Equal("No", box.leftButton.GetComponentInChildren<Text>().text);
+        Assert.Equal("Yes", box.rightButton.GetComponentInChildren<Text>().text);
+        App.Do("click RightButton");
+
+        Assert.Equal("left right", called);
+        Assert.Null(GameObject.Find("MessageBox"));
+    }
+
+    [Fact]
     public void SpeedButtonsHighlightTheOneChosen()
     {
         App.Start();
