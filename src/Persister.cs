@@ -187,8 +187,8 @@ public class Persister : MonoBehaviour {
 					for (int i = 0; i < (byte)StaticVars.cMaxNumRTABands; i++) {
 						int indx = i + memoryNum * (byte)StaticVars.cMaxNumRTABands;
 						// "DM Series" files carry values only every fourth band; the three between
-						// are linearly interpolated. Example: 10 and 16 give step 2, yielding 10,
-						// 12, 14, 16.
+						// are linearly interpolated. Example: 10 and 18 give step 2, yielding 10,
+						// 12, 14, 16, then 18 at the next anchor.
 						if (i % 4 == 0) {
 							bandValue = (float)Convert.ToDouble (bandList[indx].Attributes["value"].Value);
 							// Band 116 is the last anchor; with no next anchor it reuses the
@@ -196,7 +196,7 @@ public class Persister : MonoBehaviour {
 							if (i < 116) {
 								endBandValue = (float)Convert.ToDouble (bandList[indx+4].Attributes["value"].Value);
 							}
-							stepSize = (endBandValue - bandValue)/3;
+							stepSize = (endBandValue - bandValue)/4;
 							instance.RecallMemory [memoryNum, i] = bandValue;
 						}
 						else {

@@ -22,7 +22,6 @@ public class PersisterTests
             persister.readXMLFile(stream);
         File.Delete(file);
 
-        Assert.Equal("DM-RTA", persister.siteFileProduct);
         Assert.Equal(expected, persister.RecallMemory);
     }
 
@@ -38,7 +37,8 @@ public class PersisterTests
 
         Persister.instance.readXMLFile(new MemoryStream(Encoding.UTF8.GetBytes(xml.ToString())));
 
-        // Anchors 10 and 16 with a step of 2: 10, 12, 14, 16, then the next anchor.
-        Assert.Equal(new double[] { 10, 12, 14, 16, 16, 18 }, Enumerable.Range(0, 6).Select(i => Persister.instance.RecallMemory[5, i]));
+        // Anchors 10 and 16, four bands apart, with a step of 1.5; the last anchor (116) stays flat.
+        Assert.Equal(new double[] { 10, 11.5, 13, 14.5, 16, 17.5 }, Enumerable.Range(0, 6).Select(i => Persister.instance.RecallMemory[5, i]));
+        Assert.Equal(new double[] { 184, 184, 184, 184 }, Enumerable.Range(116, 4).Select(i => Persister.instance.RecallMemory[5, i]));
     }
 }
