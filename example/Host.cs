@@ -34,15 +34,22 @@ public static class Host
         var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return true;
         var target = words.Length > 1 ? GameObject.Find(words[1]) : null;
-        switch (words[0])
+        try
         {
-            case "click": target.GetComponent<Button>().onClick.Invoke(); break;
-            case "pick": target.GetComponent<Dropdown>().value = int.Parse(words[2]); break;
-            case "toggle": var toggle = target.GetComponent<Toggle>(); toggle.isOn = !toggle.isOn; break;
-            case "wait": wait(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
-            case "show": Show(GameObject.Find("Canvas").transform, 0, output); break;
-            case "quit": Application.Quit(); return false;
-            default: output.WriteLine("unknown command: " + words[0]); break;
+            switch (words[0])
+            {
+                case "click": target.GetComponent<Button>().onClick.Invoke(); break;
+                case "pick": target.GetComponent<Dropdown>().value = int.Parse(words[2]); break;
+                case "toggle": var toggle = target.GetComponent<Toggle>(); toggle.isOn = !toggle.isOn; break;
+                case "wait": wait(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
+                case "show": Show(GameObject.Find("Canvas").transform, 0, output); break;
+                case "quit": Application.Quit(); return false;
+                default: output.WriteLine("unknown command: " + words[0]); break;
+            }
+        }
+        catch (Exception e) when (e is NullReferenceException || e is IndexOutOfRangeException || e is FormatException)
+        {
+            output.WriteLine("cannot " + line.Trim() + ": " + (e is FormatException ? "not a number" : e is IndexOutOfRangeException || words.Length < 2 ? "a name or number is missing" : "no active " + words[1] + " to " + words[0]));
         }
         return true;
     }
