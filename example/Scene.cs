@@ -61,6 +61,7 @@ public static class Scene
         Text(canvas, "BuildDate").gameObject.AddComponent<BuildDate>();
 
         // Not the app's: the host's power switch of the stand-in unit.
+        BluetoothLEHardwareInterface.peripheral.name = StaticVars.Device[0];
         var power = Child(canvas, "UnitPower").AddComponent<Toggle>();
         power.isOn = BluetoothLEHardwareInterface.peripheral.isOn;
         power.onValueChanged.AddListener(on => BluetoothLEHardwareInterface.peripheral.isOn = on);

@@ -11,7 +11,8 @@ public class AnalyserUnit
 {
     const byte StartByte = 0x12, EndByte = 0x13, EscByte = 0x7D;
 
-    public string name = "DM-RTA";
+    /// <summary>Its Bluetooth name, given by the host.</summary>
+    public string name;
     public string address = "00:1A:7D:DA:71:13";
     public string serviceUUID = "0000FFE0-0000-1000-8000-00805F9B34FB";
     public string characteristicUUID = "0000FFE1-0000-1000-8000-00805F9B34FB";
@@ -19,7 +20,7 @@ public class AnalyserUnit
     /// <summary>Switched off, it neither answers nor streams nor advertises.</summary>
     public bool isOn = true;
     /// <summary>"product/version", as the version request answers it.</summary>
-    public string firmwareVersion = "RENRITIA-RTA/1.0.0";
+    public string firmwareVersion = "ANALYSER/1.0.0";
     /// <summary>Four voltage meter values (mic, balanced, unbalanced, speaker), then five SPL mic values.</summary>
     public uint[] calibration = { 312000, 460000, 463000, 93000, 0, 12400, 24700, 1400, 23000 };
     public ushort[] bandLevels = Enumerable.Range(0, 120).Select(i => (ushort)(100 + 2 * i)).ToArray();

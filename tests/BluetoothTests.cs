@@ -10,7 +10,7 @@ public class BluetoothTests
     [Fact]
     public void PickedUnitComesOnlineWithItsCalibrationVersionAndMemories()
     {
-        var unit = new AnalyserUnit { firmwareVersion = "RENRITIA-RTA/1.4.2" };
+        var unit = new AnalyserUnit { firmwareVersion = "ANALYSER/1.4.2" };
         unit.calibration[1] = 470001;
         unit.memories[5][119] = 77;
         App.Start(unit);
@@ -147,7 +147,7 @@ public class BluetoothTests
     [Fact]
     public void FirmwareFileOfAnotherVersionIsOfferedAndSentOnYes()
     {
-        string file = Path.Combine("..", "..", "..", "..", "src", "RENRITIA-RTA_TIVA_9.9.9.bin");
+        string file = Path.Combine("..", "..", "..", "..", "src", "ANALYSER_TIVA_9.9.9.bin");
         try
         {
             File.WriteAllBytes(file, new byte[] { 1, 0x12, 0x13, 0x7D, 5 });

@@ -28,14 +28,14 @@ public class CommManagerTests
     public void FirmwareVersionReplySplitsProductAndVersionOrTakesABareVersion()
     {
         App.Start();
-        Reply(new byte[] { StaticVars.CMD_MCU_SEND_FIRMWARE_VERSION }.Concat(Encoding.ASCII.GetBytes("RENRITIA-RTA/2.1.0\0")).ToArray());
-        Assert.Equal("RENRITIA-RTA", Persister.instance.hardwareProduct);
+        Reply(new byte[] { StaticVars.CMD_MCU_SEND_FIRMWARE_VERSION }.Concat(Encoding.ASCII.GetBytes("ANALYSER/2.1.0\0")).ToArray());
+        Assert.Equal("ANALYSER", Persister.instance.hardwareProduct);
         Assert.Equal("2.1.0", Persister.instance.hardwareFirmwareVersion);
         // No firmware file in the data folder: the memories are recalled next.
         Assert.Equal(CommManager.States.recallsMemories, CommManager.currentState);
 
         Reply(new byte[] { StaticVars.CMD_MCU_SEND_FIRMWARE_VERSION }.Concat(Encoding.ASCII.GetBytes("3.0\0")).ToArray());
-        Assert.Equal("RENRITIA-RTA", Persister.instance.hardwareProduct);
+        Assert.Equal("ANALYSER", Persister.instance.hardwareProduct);
         Assert.Equal("3.0", Persister.instance.hardwareFirmwareVersion);
     }
 }
