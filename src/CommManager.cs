@@ -133,7 +133,7 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-                // Left only from processCmd, when calibration data or a memory arrives.
+                // Left only from processCmd, when calibration data arrives.
                 case States.WaitingForAppData:
                     {
                         Debug.Log("States.WaitingForAppData");
@@ -170,16 +170,18 @@ public class CommManager : MonoBehaviour
                     mIdx++;
 					// Set to 3 s after each request.
 					_LMTimeout = 3f;
-                    currentState = States.WaitingForAppData;
+                    currentState = States.WaitingForRecallsMemories;
                     break;
 
-                // Steps mIdx back one so the same memory is asked for again.
+                // With no reply by then, steps mIdx back one so the same memory is asked for again;
+                // the lost request's transmission is over, so it no longer blocks the resend.
                 case States.WaitingForRecallsMemories:
 					if (_LMTimeout > 0)
 					{
 						_LMTimeout -= Time.deltaTime;
 						break;
 					}
+					Persister.instance.txInProgress = false;
 					_LMTimeout = 1f;
 					mIdx--;
 				    currentState = States.recallsMemories;

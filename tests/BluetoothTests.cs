@@ -30,8 +30,16 @@ public class BluetoothTests
         App.Do("click RTASelector", "wait 1", "pick RecallDropdown 7", "click LeftButton", "wait 0.5");
         double stored = Persister.instance.RecallMemory[0, 10];
         Assert.True(stored > 0);
+        // A recall whose reply is lost is asked for again.
         App.Start(unit);
-        App.Online();
+        App.Do("wait 1", "click OkButton");
+        while (CommManager.currentState != CommManager.States.recallsMemories) App.Run(0.02f);
+        // Off for longer than the 3 s a request can wait to be sent.
+        unit.isOn = false;
+        App.Run(3.5f);
+        unit.isOn = true;
+        App.Do("wait 8");
+        Assert.Equal("Hardware is now online!", App.Find<Text>("Message").text);
         Assert.Equal((byte)stored, Persister.instance.RecallMemory[0, 10]);
     }
 
