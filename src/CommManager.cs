@@ -257,7 +257,7 @@ public class CommManager : MonoBehaviour
                             // If there are queued commands, send the next in the list:
                             if (_queuedCommandsIdx > 0)
                             {
-                                sendDataToHardware(_queuedCmds[_queuedCommandsIdx - 1], true, true);
+                                sendDataToHardware(_queuedCmds[0], true, true);
                             }
                         }
                     }
@@ -612,8 +612,10 @@ public class CommManager : MonoBehaviour
 
                         if (_queuedCommandsIdx > 0)
                         {
-                            // A queued command leaves the queue only once it is actually sent.
+                            // A queued command leaves the queue only once it is actually sent;
+                            // the rest move up so the oldest goes next.
                             _queuedCommandsIdx--;
+                            Array.Copy(_queuedCmds, 1, _queuedCmds, 0, _queuedCommandsIdx);
                         }
                     }
                     else

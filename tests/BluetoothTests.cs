@@ -117,10 +117,12 @@ public class BluetoothTests
         App.Online();
         App.Run(1);
         CommManager.sendDataToHardware(new byte[] { StaticVars.CMD_APP_SELECT_INPUT, 3 }, true);
+        CommManager.sendDataToHardware(new byte[] { StaticVars.CMD_APP_SELECT_INPUT, 1 }, true);
         CommManager.sendDataToHardware(new byte[] { StaticVars.CMD_APP_SELECT_INPUT, 0 }, true);
         App.Run(0.5f);
         Assert.Equal(3, App.unit.input);
-        App.Run(1.5f);
+        // Queued commands go oldest first, so the last one sent stays.
+        App.Run(3);
         Assert.Equal(0, App.unit.input);
 
         App.unit.isOn = false;
