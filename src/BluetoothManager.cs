@@ -237,39 +237,40 @@ public class BluetoothManager : MonoBehaviour
                 _rxDataLength = 0;
                 _rxBluetooth.Clear();
             }
-        }
 
-        // Do the checksum here:
-        if (_rxSuccessful)
-        {
-            int i = 0;
-            int checksum = 0;
-            for (i = 0; i < _rxDataLength-1; i++)
+            // Do the checksum here, as each frame ends, so a frame that follows in the
+            // same buffer cannot clear it before it is dispatched:
+            if (_rxSuccessful)
             {
-                checksum += _rxBluetooth[i];
-            }
+                int i = 0;
+                int checksum = 0;
+                for (i = 0; i < _rxDataLength-1; i++)
+                {
+                    checksum += _rxBluetooth[i];
+                }
 
-            // With one byte or none there is nothing to average, so such a frame is always
-            // rejected.
-            if (_rxDataLength > 1)
-            {
-                checksum /= (_rxDataLength - 1);
-            }
-            else
-            {
-                checksum = 0;
-            }
+                // With one byte or none there is nothing to average, so such a frame is always
+                // rejected.
+                if (_rxDataLength > 1)
+                {
+                    checksum /= (_rxDataLength - 1);
+                }
+                else
+                {
+                    checksum = 0;
+                }
 
-            if ( (_rxDataLength > 1) && (checksum == _rxBluetooth[_rxDataLength - 1]) )
-            {
-                CommManager.processCmd(_rxDataLength, _rxBluetooth);
+                if ( (_rxDataLength > 1) && (checksum == _rxBluetooth[_rxDataLength - 1]) )
+                {
+                    CommManager.processCmd(_rxDataLength, _rxBluetooth);
+                }
+                else
+                {
+                    Debug.Log("Bluetooth manager >> Wrong checksum.");
+                }
+                // Cleared so the same frame is not dispatched again.
+                _rxSuccessful = false;
             }
-            else
-            {
-                Debug.Log("Bluetooth manager >> Wrong checksum.");
-            }
-            // Cleared so the same frame is not dispatched again on the next call.
-            _rxSuccessful = false;
         }
     }
 

@@ -76,6 +76,13 @@ public class BluetoothTests
         frame[3] = 0x2C;
         processRxData.Invoke(BluetoothManager.instance, new object[] { frame });
         Assert.Equal(0x55, CommManager.rxOneByte);
+
+        // Two frames in one read are both dispatched.
+        CommManager.rxOneByte = 0;
+        CommManager.cmdReceivedSuccessfully = false;
+        processRxData.Invoke(BluetoothManager.instance, new object[] { frame.Concat(new byte[] { 0x12, 0x00, 0x00, 0x13 }).ToArray() });
+        Assert.Equal(0x55, CommManager.rxOneByte);
+        Assert.True(CommManager.cmdReceivedSuccessfully);
     }
 
     [Fact]
