@@ -16,11 +16,18 @@ public class MessageBox : MonoBehaviour {
 	protected callbackFncs leftBtnCallback;
 	bool callLeftCallback;
 	bool callRightCallback;
+	// Where the buttons stood at the first Show; each Show starts from there, so a button centred
+	// for a one-button box is back in place for a two-button one.
+	Vector3[] buttonPositions;
 	
 
 	public void Show(string message, string leftBtnText, string rightBtnText) {
 		gameObject.SetActive(true);
 		messageToShow.text = message;
+		if (buttonPositions == null)
+			buttonPositions = new Vector3[] { leftButton.transform.position, rightButton.transform.position };
+		leftButton.transform.position = buttonPositions[0];
+		rightButton.transform.position = buttonPositions[1];
 
 		if (rightBtnText != "") {
 			rightButton.gameObject.SetActive(true);

@@ -94,10 +94,13 @@ public class ScreenTests
         box.setLeftBtnDelegate(() => called += "left ");
         box.setRightBtnDelegate(() => called += "right");
 
+        box.leftButton.transform.position = new Vector3(300, 100);
         box.Show("One", "OK", "");
         Assert.Null(GameObject.Find("RightButton"));
+        Assert.Equal(Screen.width / 2, box.leftButton.transform.position.x);
         App.Do("click LeftButton");
         box.Show("Two", "No", "Yes");
+        Assert.Equal(new Vector3(300, 100), box.leftButton.transform.position);
         Assert.Equal("No", box.leftButton.GetComponentInChildren<Text>().text);
         Assert.Equal("Yes", box.rightButton.GetComponentInChildren<Text>().text);
         App.Do("click RightButton");
