@@ -530,9 +530,9 @@ public class CommManager : MonoBehaviour
                 case (int)StaticVars.CMD_MCU_SEND_RTA_MEMORY:
                     Debug.Log("CM- CMD_MCU_SEND_RTA_MEMORY\n\r _rxData.Count = " + _rxData.Count.ToString() + "\n\r RTAmemory = " + _rxData[1].ToString() + "\n\r");
                     byte rtaMemory = _rxData[1];
-                    // The payload must be longer than the band count, since band data starts at
-                    // index 2 after the id and memory number.
-                    if (StaticVars.cRTA_NUM_OF_BANDS >= _rxData.Count)
+                    // The frame must hold every band after the id and memory number, since band
+                    // data starts at index 2.
+                    if (StaticVars.cRTA_NUM_OF_BANDS + 2 > _rxData.Count)
                     {
                         Debug.Log("CM- CMD_RTA_MEMORY Error: Overflow _rxData -> size: " + _rxData.Count.ToString());
                     }

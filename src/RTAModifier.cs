@@ -289,7 +289,7 @@ public class RTAModifier : MonoBehaviour
     {
         // Busy flag shared through Persister so a refresh cannot start while another is writing
         // bars or a memory row; it is cleared only at the end of this block.
-        if (!Persister.instance.updatingRTAbars)
+        if (Persister.instance && !Persister.instance.updatingRTAbars)
         {
             Persister.instance.updatingRTAbars = true;
 
@@ -421,9 +421,9 @@ public class RTAModifier : MonoBehaviour
                     if (tmp_bandIndex < 120)
                     {
                         tmp_index3rdOctave = tmp_bandIndex - tmp_lastStoredIndex;
-                        // Spans of three or more bands use a fixed divisor of 4, so only the last
+                        // Spans of four or more bands use a fixed divisor of 4, so only the last
                         // three bands ramp and earlier ones copy the previous value.
-                        if (tmp_index3rdOctave >= 3)
+                        if (tmp_index3rdOctave > 3)
                         {
                             tmp_index3rdOctave = 4;
                         }
