@@ -21,6 +21,8 @@ public class ViewSelectorPanel : MonoBehaviour {
 	/// </summary>
 	public static bool mustUpdateSelectedDevice = false;
 	public static bool mustUpdateChsNames = false;
+	// The ten selector sprites made by the last selection; destroyed once the next ones replace them.
+	Sprite[] selectorSprites = new Sprite[0];
 	
 	// Use this for initialization
 	void Start () {
@@ -59,8 +61,8 @@ public class ViewSelectorPanel : MonoBehaviour {
 
 		//Update button images
 		Texture2D tempTexture = Resources.Load ("voltageMeterSelectorOff") as Texture2D;
-		// Sprites are rebuilt from Resources on every selection; a missing texture makes
-		// tempTexture null and throws here.
+		// Sprites are rebuilt from Resources on every selection, and the last selection's destroyed;
+		// a missing texture makes tempTexture null and throws here.
 		Sprite selectorOffImage = Sprite.Create (tempTexture, new Rect (0, 0, tempTexture.width, tempTexture.height), Vector2.zero);
 
 		tempTexture = Resources.Load ("voltageMeterSelectorOn") as Texture2D;
@@ -100,6 +102,10 @@ public class ViewSelectorPanel : MonoBehaviour {
 		Sprite selectorOnOscImage = Sprite.Create (tempTexture, new Rect (0, 0, tempTexture.width, tempTexture.height), Vector2.zero);
 
 		oscilloscopeSelector.image.sprite = (Persister.instance.currentView == StaticVars.ActiveView.oscilloscope) ? selectorOnOscImage : selectorOffOscImage;
+
+		foreach (Sprite oldSprite in selectorSprites)
+			Destroy (oldSprite);
+		selectorSprites = new Sprite[] { selectorOffImage, selectorOnImage, selectorOffRTAImage, selectorOnRTAImage, selectorOffSPLImage, selectorOnSPLImage, selectorOffPolarityImage, selectorOnPolarityImage, selectorOffOscImage, selectorOnOscImage };
 
 		//Update selected view panel
 		switch(Persister.instance.currentView) {
