@@ -30,7 +30,7 @@ public class BluetoothManager : MonoBehaviour
     /// Frame markers on the link: a frame opens with startByte, closes with endByte, and escByte
     /// makes the next byte literal even if it equals a marker.
     /// </summary>
-    enum commScapeChars
+    enum commEscapeChars
     {
         startByte = 0x12,
         endByte = 0x13,
@@ -205,11 +205,11 @@ public class BluetoothManager : MonoBehaviour
             // Bytes seen outside a frame are dropped until a startByte arrives.
             if (_rxInProgress && !_previousWasESC)
             {
-                if (byteToRead == (byte)commScapeChars.escByte)
+                if (byteToRead == (byte)commEscapeChars.escByte)
                 {
                     _previousWasESC = true;
                 }
-                else if (byteToRead == (byte)commScapeChars.endByte)
+                else if (byteToRead == (byte)commEscapeChars.endByte)
                 {
                     _rxInProgress = false;
                     _rxSuccessful = true;
@@ -229,7 +229,7 @@ public class BluetoothManager : MonoBehaviour
                 _rxDataLength++;
                 _previousWasESC = false;
             }
-            else if (!_rxInProgress && (byteToRead == (byte)commScapeChars.startByte))
+            else if (!_rxInProgress && (byteToRead == (byte)commEscapeChars.startByte))
             {
                 _rxInProgress = true;
                 _previousWasESC = false;
@@ -277,7 +277,7 @@ public class BluetoothManager : MonoBehaviour
     public void sendDataToHardware(byte[] data)
     {
         int checksum = 0;
-        dataToTransmit.Add((byte)commScapeChars.startByte);
+        dataToTransmit.Add((byte)commEscapeChars.startByte);
         foreach (byte dataByte in data)
         {
             addEscaped(dataByte);
@@ -285,13 +285,13 @@ public class BluetoothManager : MonoBehaviour
         }
         // The checksum is the average of the data bytes, as processRxData checks it.
         addEscaped((byte)(checksum / data.Length));
-        dataToTransmit.Add((byte)commScapeChars.endByte);
+        dataToTransmit.Add((byte)commEscapeChars.endByte);
     }
 
     void addEscaped(byte dataByte)
     {
-        if (dataByte == (byte)commScapeChars.startByte || dataByte == (byte)commScapeChars.endByte || dataByte == (byte)commScapeChars.escByte)
-            dataToTransmit.Add((byte)commScapeChars.escByte);
+        if (dataByte == (byte)commEscapeChars.startByte || dataByte == (byte)commEscapeChars.endByte || dataByte == (byte)commEscapeChars.escByte)
+            dataToTransmit.Add((byte)commEscapeChars.escByte);
         dataToTransmit.Add(dataByte);
     }
 

@@ -45,7 +45,7 @@ public class CommManager : MonoBehaviour
 	[HideInInspector]
 	public static byte[] dataToResend;
 
-	public static int siteFiteLoadedProgress = -1;
+	public static int siteFileLoadedProgress = -1;
 	public static bool firmwareUpgradeMode = false;
 	public static bool waitingForReplyFromHW = false;
 	public static bool mustCheckCommTimeOut = false;
@@ -53,7 +53,7 @@ public class CommManager : MonoBehaviour
 
     private float _waitingForHWAliveTimeout;
     private static float _lastTimeCmdWasSent = 0;
-    private static float _LMTimeout = 0.5f;
+    private static float _memoryRecallTimeout = 0.5f;
     private static byte _commRetries = 0;
     private static bool _hardwareJustConnected = true;
     private static byte _queuedCommandsIdx = 0;
@@ -157,32 +157,32 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-                // Waits _LMTimeout, then asks for memory mIdx and moves on; the reply handler
-                // loops back here while mIdx is below 6, so memories 0 to 5 are fetched.
+                // Waits _memoryRecallTimeout, then asks for memory mIdx and moves on; the reply
+                // handler loops back here while mIdx is below 6, so memories 0 to 5 are fetched.
                 case States.recallsMemories:
-					if (_LMTimeout > 0)
+					if (_memoryRecallTimeout > 0)
 					{
-						_LMTimeout -= Time.deltaTime;
+						_memoryRecallTimeout -= Time.deltaTime;
 						break;
 					}
 				    Debug.Log("CM- GET_APP_RECALL_RTA_MEMORY - memory: " + mIdx.ToString());
                     sendDataToHardware( new byte[] { (byte)StaticVars.GET_APP_RECALL_RTA_MEMORY, mIdx });
                     mIdx++;
 					// Set to 3 s after each request.
-					_LMTimeout = 3f;
+					_memoryRecallTimeout = 3f;
                     currentState = States.WaitingForRecallsMemories;
                     break;
 
                 // With no reply by then, steps mIdx back one so the same memory is asked for again;
                 // the lost request's transmission is over, so it no longer blocks the resend.
                 case States.WaitingForRecallsMemories:
-					if (_LMTimeout > 0)
+					if (_memoryRecallTimeout > 0)
 					{
-						_LMTimeout -= Time.deltaTime;
+						_memoryRecallTimeout -= Time.deltaTime;
 						break;
 					}
 					Persister.instance.txInProgress = false;
-					_LMTimeout = 1f;
+					_memoryRecallTimeout = 1f;
 					mIdx--;
 				    currentState = States.recallsMemories;
                     break;
@@ -562,7 +562,7 @@ public class CommManager : MonoBehaviour
 					if (mIdx < 6)
 					{
 						currentState = States.recallsMemories;
-						_LMTimeout = 0.1f;
+						_memoryRecallTimeout = 0.1f;
 					}
 					else
 					{

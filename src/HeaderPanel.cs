@@ -53,7 +53,7 @@ public class HeaderPanel : MonoBehaviour
 	/// <summary>
 	/// Shows the current mode's input without sending it again.
 	/// </summary>
-	public static void updateInputSelectionDrowdown()
+	public static void updateInputSelectionDropdown()
 	{
 		if (_instance && Persister.instance)
 		{

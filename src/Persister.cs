@@ -130,7 +130,7 @@ public class Persister : MonoBehaviour {
 		instance.memStoredChange = (PlayerPrefs.GetInt("prevMemStoredChange") == 1) ? true : false;
 		rtaData = new int[StaticVars.cMaxNumRTABands];
 		// Runs on every start, so input choices and calibration always reset to these defaults.
-		resetDeviceSettigs();
+		resetDeviceSettings();
 	}//from startup
 
 	void Update ()
@@ -140,7 +140,7 @@ public class Persister : MonoBehaviour {
 	/// <summary>
 	/// Writes through instance, so it must not run before Awake has set the singleton.
 	/// </summary>
-	public static void resetDeviceSettigs() {
+	public static void resetDeviceSettings() {
 		instance.currentInput[(byte)StaticVars.Mode.voltageMeter] = StaticVars.Input.unbalLine;
 		instance.currentInput[(byte)StaticVars.Mode.SPLMeter] = StaticVars.Input.mic;
 		instance.currentInput[(byte)StaticVars.Mode.polarity] = StaticVars.Input.mic;

@@ -184,7 +184,7 @@ public class ViewSelectorPanel : MonoBehaviour {
 		byte inputIdx = (byte)Persister.instance.currentInput[(int)Persister.instance.currentMode];
 		sendDeviceModeToHW((byte)Persister.instance.currentMode, inputIdx);
 		// Called after the mode is sent so the dropdown reflects the new mode's input.
-		HeaderPanel.updateInputSelectionDrowdown();
+		HeaderPanel.updateInputSelectionDropdown();
 	}
 
 	void sendDeviceModeToHW(byte deviceMode, byte inputIdx) {
