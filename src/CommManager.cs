@@ -227,7 +227,7 @@ public class CommManager : MonoBehaviour
                         {
                             // An unacknowledged command is resent once a second, up to 5 times,
                             // then dropped and waiting stops.
-                            if ((sendingCmdTimeout > 1) && (_commRetries < 5))
+                            if ((sendingCmdTimeout > 1) && (_commRetries < StaticVars.cMaxCommRetries))
                             {
                                 Debug.Log("COMM TIMEOUT! Resending cmd...");
                                 Persister.instance.txInProgress = false;
@@ -235,7 +235,7 @@ public class CommManager : MonoBehaviour
                                 sendingCmdTimeout = 0;
                                 _commRetries++;
                             }
-                            else if (_commRetries == 5)
+                            else if (_commRetries == StaticVars.cMaxCommRetries)
                             {
                                 Debug.Log("ERROR!!! >> Cmd was not received!");
                                 Persister.instance.txInProgress = false;
@@ -544,9 +544,9 @@ public class CommManager : MonoBehaviour
                     {
                         Debug.Log("CM- CMD_RTA_MEMORY Error: Persister.instance.RecallMemory == null");
                     }
-                    else if ((rtaMemory < 0) || (rtaMemory >= 8))
+                    else if ((rtaMemory < 0) || (rtaMemory >= StaticVars.cMaxNumRTAMemories))
                     {
-                        Debug.Log("CM- CMD_RTA_MEMORY Error: RTAmemory (" + rtaMemory.ToString() + ") out of range: [0 - " + 8.ToString() + "] ");
+                        Debug.Log("CM- CMD_RTA_MEMORY Error: RTAmemory (" + rtaMemory.ToString() + ") out of range: [0 - " + StaticVars.cMaxNumRTAMemories.ToString() + "] ");
                     }
                     else
                     {

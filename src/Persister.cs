@@ -45,7 +45,7 @@ public class Persister : MonoBehaviour {
 	[HideInInspector]
 	public int[] rtaData;
 	[HideInInspector]
-	static public uint [] voltageMeterCalibrationData = new uint [4];
+	static public uint [] voltageMeterCalibrationData = new uint [(byte)StaticVars.Input.maxNumInputs];
 	[HideInInspector]
 	public uint voltageMeterReading = 0;
 	[HideInInspector]
@@ -151,7 +151,7 @@ public class Persister : MonoBehaviour {
 		voltageMeterCalibrationData[(byte)StaticVars.Input.speaker] = 93029;
 		voltageMeterCalibrationData[(byte)StaticVars.Input.unbalLine] = 463806;
 		// Other has no built-in calibration, so it is zeroed.
-		SPLCalibrationData[0] = 0;
+		SPLCalibrationData[(byte)StaticVars.SPLMics.Other] = 0;
 		SPLCalibrationData[(byte)StaticVars.SPLMics.CM_10] = 12451;
 		SPLCalibrationData[(byte)StaticVars.SPLMics.CM_20] = 24794;
 		SPLCalibrationData[(byte)StaticVars.SPLMics.CM_145] = 1419;

@@ -110,18 +110,18 @@ public class RTAModifier : MonoBehaviour
         //RTA Bars Delay
         FastSpeedButton.onClick.AddListener(() =>
         {
-            Persister.instance.RTAResponseTime = 0;
+            Persister.instance.RTAResponseTime = cRTAFast;
             // 60, 30 and 10 are sent as 6, 3 and 1, because sendRTAResponseTimeToHW divides by 10.
             sendRTAResponseTimeToHW(60);
         });
         MediumSpeedButton.onClick.AddListener(() =>
         {
-            Persister.instance.RTAResponseTime = 1;
+            Persister.instance.RTAResponseTime = cRTAMedium;
             sendRTAResponseTimeToHW(30);
         });
         SlowSpeedButton.onClick.AddListener(() =>
         {
-            Persister.instance.RTAResponseTime = 2;
+            Persister.instance.RTAResponseTime = cRTASlow;
             sendRTAResponseTimeToHW(10);
         });
 
@@ -190,9 +190,9 @@ public class RTAModifier : MonoBehaviour
 
         if (Persister.instance)
         {
-            FastSpeedButton.image.color = Persister.instance.RTAResponseTime == 0 ? StaticVars.UI_BLUE : Color.black;
-            MediumSpeedButton.image.color = Persister.instance.RTAResponseTime == 1 ? StaticVars.UI_BLUE : Color.black;
-            SlowSpeedButton.image.color = Persister.instance.RTAResponseTime == 2 ? StaticVars.UI_BLUE : Color.black;
+            FastSpeedButton.image.color = Persister.instance.RTAResponseTime == cRTAFast ? StaticVars.UI_BLUE : Color.black;
+            MediumSpeedButton.image.color = Persister.instance.RTAResponseTime == cRTAMedium ? StaticVars.UI_BLUE : Color.black;
+            SlowSpeedButton.image.color = Persister.instance.RTAResponseTime == cRTASlow ? StaticVars.UI_BLUE : Color.black;
         }
     }
     #endregion
@@ -294,7 +294,7 @@ public class RTAModifier : MonoBehaviour
             Persister.instance.updatingRTAbars = true;
 
             // Scale conversion by the selected dB scale
-            float[] RTAOutputArray = new float[120];
+            float[] RTAOutputArray = new float[StaticVars.cMaxNumRTABands];
             float tmp_scaledConvertedData = 0;
             float tmp_scaledIniData = 0;
             float tmp_storedScaleData = 0;
@@ -303,7 +303,7 @@ public class RTAModifier : MonoBehaviour
             int tmp_index3rdOctave = 0;
 
             //Initialize scaled array as 0
-            for (int i = 0; i < 120; i++)
+            for (int i = 0; i < StaticVars.cMaxNumRTABands; i++)
             {
                 RTAOutputArray[i] = 0;
             }
@@ -369,7 +369,7 @@ public class RTAModifier : MonoBehaviour
                 // Memory storing always converts all 120 raw bands at full resolution, whatever
                 // the displayed resolution, so a stored memory can later be shown at any
                 // resolution.
-                for (int i = 0; i < 120; i++)
+                for (int i = 0; i < StaticVars.cMaxNumRTABands; i++)
                 {
                     if (Persister.instance.rtaData[i] > 0)
                     {
@@ -390,7 +390,7 @@ public class RTAModifier : MonoBehaviour
             // the next differing value linearly toward it. Example: value 10 at index 5, equal
             // through 8, value 30 at 9; the span is 4 so the step is 20/4=5, and indices 6..8
             // become 15, 20, 25.
-            while (tmp_bandIndex < 120)
+            while (tmp_bandIndex < StaticVars.cMaxNumRTABands)
             {
                 if (Persister.instance.rtaData[tmp_bandIndex] > 0)
                 {
@@ -402,7 +402,7 @@ public class RTAModifier : MonoBehaviour
                         // The first test always matches (the stored value was read from this same
                         // index), so the walk always advances at least one band unless it is
                         // already at index 119.
-                        if ((tmp_storedScaleData == RTAOutputArray[tmp_bandIndex]) && (tmp_bandIndex + 1 < 120))
+                        if ((tmp_storedScaleData == RTAOutputArray[tmp_bandIndex]) && (tmp_bandIndex + 1 < StaticVars.cMaxNumRTABands))
                         {
                             tmp_bandIndex++;
                         }
@@ -410,7 +410,7 @@ public class RTAModifier : MonoBehaviour
                         {
                             // At the last index the counter is pushed to 120 so the outer loop
                             // ends and the ramp below is skipped.
-                            if (tmp_bandIndex + 1 == 120)
+                            if (tmp_bandIndex + 1 == StaticVars.cMaxNumRTABands)
                             {
                                 tmp_bandIndex++;
                             }
@@ -418,7 +418,7 @@ public class RTAModifier : MonoBehaviour
                             break;
                         }
                     }
-                    if (tmp_bandIndex < 120)
+                    if (tmp_bandIndex < StaticVars.cMaxNumRTABands)
                     {
                         tmp_index3rdOctave = tmp_bandIndex - tmp_lastStoredIndex;
                         // Spans of four or more bands use a fixed divisor of 4, so only the last
@@ -460,7 +460,7 @@ public class RTAModifier : MonoBehaviour
             }
             else
             {
-                for (int i = 0; i < 120; i++)
+                for (int i = 0; i < StaticVars.cMaxNumRTABands; i++)
                 {
                     //Heights are between 0 and 325(max bar height)
                     Persister.instance.RecallMemory[memoryToSave, i] = (255f * (RTAOutputArray[i] / maxBarSizeOutputRTA)) > 255f ? 255f : 255f * (RTAOutputArray[i] / maxBarSizeOutputRTA);
@@ -645,7 +645,7 @@ public class RTAModifier : MonoBehaviour
         }
         else if (RTARecallDropdown.captionText.text == JsonController.GetText(TextID.average_all_memories, "Average all memories"))
         {
-            for (int j = 0; j < 120; j++)
+            for (int j = 0; j < StaticVars.cMaxNumRTABands; j++)
             {
                 double accumulator = 0;
                 for (int i = 0; i < 6; i++)
@@ -682,16 +682,16 @@ public class RTAModifier : MonoBehaviour
 
     public void clearAllMemories()
     {
-        for (int j = 0; j < 120; j++)
+        for (int j = 0; j < StaticVars.cMaxNumRTABands; j++)
         {
             for (int i = 0; i < 6; i++)
             {
                 Persister.instance.RecallMemory[i, j] = 0;
             }
         }
-        // Single-byte command 33 is sent after the local rows 0..5 are zeroed; rows 6 and 7 are
+        // The clear command is sent after the local rows 0..5 are zeroed; rows 6 and 7 are
         // left as they are.
-        CommManager.sendDataToHardware(new byte[] { 33 });
+        CommManager.sendDataToHardware(new byte[] { StaticVars.CMD_APP_CLEAR_RTA_MEMORY });
         // Clears the memory bars and sets the recalled index to -1 before the dropdown is rebuilt.
         recallRTAMemory(-1);
         updateRTARecallDropdown();
@@ -708,12 +708,12 @@ public class RTAModifier : MonoBehaviour
         {
             Persister.instance.memStoredChange = true;
 
-            // Command 32, then the slot index, then 120 bytes, one per band.
-            List<byte> bytes = new List<byte>() { 32, (byte)memoryToSave };
+            // The send-memory command, then the slot index, then 120 bytes, one per band.
+            List<byte> bytes = new List<byte>() { StaticVars.CMD_APP_SEND_RTA_MEMORY, (byte)memoryToSave };
             // Fills RecallMemory for memoryToSave from the current raw data before the bytes are
             // read below.
             UpdateRTA(false, memoryToSave);
-            for (int i = 0; i < 120; i++)
+            for (int i = 0; i < StaticVars.cMaxNumRTABands; i++)
             {
                 // The byte cast truncates the 0..255 value.
                 bytes.Add((byte)(Persister.instance.RecallMemory[memoryToSave, i]));
@@ -727,7 +727,7 @@ public class RTAModifier : MonoBehaviour
     {
         if (Persister.instance)
         {
-            for (int i = 0; i < 120; i++)
+            for (int i = 0; i < StaticVars.cMaxNumRTABands; i++)
             {
                 // Row 7 holds the reference curve as 200*log10(value+4). Example: 2.25 gives
                 // 200*log10(6.25) ≈ 159.2; 0 gives about 120.4. Values must stay above -4 for the
@@ -796,7 +796,7 @@ public class RTAModifier : MonoBehaviour
     void sendRTAScaleToMCU(byte scale)
     {
 		if(scale > 255) scale = 255; //overflow
-		CommManager.sendDataToHardware(new byte[] { 7, scale });
+		CommManager.sendDataToHardware(new byte[] { StaticVars.CMD_APP_SET_RTA_SCALE, scale });
     }
 
     /// <summary>
@@ -811,7 +811,7 @@ public class RTAModifier : MonoBehaviour
         tmp = (byte)(RMS_TC / 10);
         tmp = (tmp > 255) ? ((byte)255) : tmp;
 
-        CommManager.sendDataToHardware(new byte[] { 10, tmp });
+        CommManager.sendDataToHardware(new byte[] { StaticVars.CMD_APP_SET_RTA_RMS_TC, tmp });
     }
 #endregion
 }
