@@ -102,7 +102,7 @@ public class CommManager : MonoBehaviour
 
                 case States.WaitingForHWAlive:
                     {
-                        if (rxOneByte == (int)StaticVars.RESP_APP_HW_IS_ALIVE)
+                        if (rxOneByte == StaticVars.RESP_APP_HW_IS_ALIVE)
 						{
 							Persister.instance.hardwareIsAlive = true;
 							currentState = States.RequestAppData;
@@ -166,7 +166,7 @@ public class CommManager : MonoBehaviour
 						break;
 					}
 				    Debug.Log("CM- GET_APP_RECALL_RTA_MEMORY - memory: " + mIdx.ToString());
-                    sendDataToHardware( new byte[] { (byte)StaticVars.GET_APP_RECALL_RTA_MEMORY, mIdx });
+                    sendDataToHardware( new byte[] { StaticVars.GET_APP_RECALL_RTA_MEMORY, mIdx });
                     mIdx++;
 					// Set to 3 s after each request.
 					_memoryRecallTimeout = 3f;
@@ -299,7 +299,7 @@ public class CommManager : MonoBehaviour
 
     public static void sendAppIsOnlineToHW()
     {
-        sendDataToHardware(new byte[] { (byte)StaticVars.CMD_APP_MOBILE_APP_IS_ONLINE }, true);
+        sendDataToHardware(new byte[] { StaticVars.CMD_APP_MOBILE_APP_IS_ONLINE }, true);
     }
 
     public static void processCmd(int _rxDataLength, 
@@ -312,7 +312,7 @@ public class CommManager : MonoBehaviour
 
             switch (cmdId)
             {
-                case (int)StaticVars.CMD_MCU_RECEIVED_SUCCESS:
+                case StaticVars.CMD_MCU_RECEIVED_SUCCESS:
                     {
                         Debug.Log("CMD_MCU_RECEIVED_SUCCESS");
                         cmdReceivedSuccessfully = true;
@@ -321,7 +321,7 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-                case (int)StaticVars.CMD_MCU_SEND_ONE_BYTE:
+                case StaticVars.CMD_MCU_SEND_ONE_BYTE:
                     {
                         // Needs a payload byte after the id.
                         rxOneByte = _rxData[1];
@@ -332,7 +332,7 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-                case (int)StaticVars.CMD_MCU_REAL_TIME_DATA:
+                case StaticVars.CMD_MCU_REAL_TIME_DATA:
                     {
                         if ((BluetoothManager.instance.isConnected()) && (Persister.instance.hardwareIsAlive))
                         {
@@ -440,7 +440,7 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-				case (int)StaticVars.CMD_MCU_SEND_FIRMWARE_VERSION:
+				case StaticVars.CMD_MCU_SEND_FIRMWARE_VERSION:
 					{
 						Persister.instance.txInProgress = false;
 						waitingForReplyFromHW = false;
@@ -489,7 +489,7 @@ public class CommManager : MonoBehaviour
 					}
 					break;
 
-                case (int)StaticVars.CMD_MCU_DEVICE_DATA:
+                case StaticVars.CMD_MCU_DEVICE_DATA:
                     {
                         Persister.instance.txInProgress = false;
                         waitingForReplyFromHW = false;
@@ -527,7 +527,7 @@ public class CommManager : MonoBehaviour
                     }
                     break;
 
-                case (int)StaticVars.CMD_MCU_SEND_RTA_MEMORY:
+                case StaticVars.CMD_MCU_SEND_RTA_MEMORY:
                     Debug.Log("CM- CMD_MCU_SEND_RTA_MEMORY\n\r _rxData.Count = " + _rxData.Count.ToString() + "\n\r RTAmemory = " + _rxData[1].ToString() + "\n\r");
                     byte rtaMemory = _rxData[1];
                     // The frame must hold every band after the id and memory number, since band
@@ -718,17 +718,17 @@ public class CommManager : MonoBehaviour
 
     public static void sendResetHardwareCmd()
     {
-        sendDataToHardware(new byte[1]{(byte)StaticVars.CMD_APP_RESET_CONNECTION});
+        sendDataToHardware(new byte[1]{StaticVars.CMD_APP_RESET_CONNECTION});
     }
 
     private void getFirmwareVersionFromHW()
     {
-        sendDataToHardware(new byte[1] { (byte)StaticVars.GET_APP_FIRMWARE_VERSION });
+        sendDataToHardware(new byte[1] { StaticVars.GET_APP_FIRMWARE_VERSION });
     }
 
     private void getDeviceDataFromHW()
     {
-        sendDataToHardware(new byte[1] { (byte)StaticVars.GET_APP_DEVICE_DATA });
+        sendDataToHardware(new byte[1] { StaticVars.GET_APP_DEVICE_DATA });
     }
 
     /// <summary>

@@ -37,8 +37,7 @@ public class MessageBox : MonoBehaviour {
 			rightButton.gameObject.SetActive(false);
 			// Only the left button's x moves to mid-screen; its y is kept, so this assumes
 			// screen-space positioning.
-			Vector3 tempLeftPos = new Vector3(Screen.width / 2, leftButton.transform.position.y);
-			leftButton.transform.position = tempLeftPos;
+			leftButton.transform.position = new Vector3(Screen.width / 2, leftButton.transform.position.y);
 		}
 
 		if (leftBtnText != "") {
@@ -49,8 +48,7 @@ public class MessageBox : MonoBehaviour {
 			leftButton.gameObject.SetActive(false);
 			// Takes the y from the left button, not the right one, so both buttons share one row
 			// height.
-			Vector3 tempRightPos = new Vector3(Screen.width / 2, leftButton.transform.position.y);
-			rightButton.transform.position = tempRightPos;
+			rightButton.transform.position = new Vector3(Screen.width / 2, leftButton.transform.position.y);
 		}
 
 	}

@@ -30,9 +30,9 @@ public class Persister : MonoBehaviour {
 	[HideInInspector]
 	public bool hardwareIsAlive = false;
 	[HideInInspector]
-	public byte hardwareOutputLevel = (byte)255;
+	public byte hardwareOutputLevel = 255;
 	[HideInInspector]
-	public float toneFreqSliderCurrent = (float)0.6;
+	public float toneFreqSliderCurrent = 0.6f;
 	[HideInInspector]
 	public StaticVars.ActiveView currentView = StaticVars.ActiveView.voltageMeter;
 	/// <summary>
@@ -67,7 +67,7 @@ public class Persister : MonoBehaviour {
 	[HideInInspector]
 	public bool memStoredChange = false;
 	[HideInInspector]
-	public byte currentTimeBase = (byte)1;
+	public byte currentTimeBase = 1;
 	[HideInInspector]
 	public bool isOSCRunning = true;
 	[HideInInspector]
@@ -127,7 +127,7 @@ public class Persister : MonoBehaviour {
 	void Start ()
 	{
 		// Restores the flag saved in OnApplicationQuit; a missing key reads as 0, i.e. false.
-		instance.memStoredChange = (PlayerPrefs.GetInt("prevMemStoredChange") == 1) ? true : false;
+		instance.memStoredChange = PlayerPrefs.GetInt("prevMemStoredChange") == 1;
 		rtaData = new int[StaticVars.cMaxNumRTABands];
 		// Runs on every start, so input choices and calibration always reset to these defaults.
 		resetDeviceSettings();
@@ -184,8 +184,8 @@ public class Persister : MonoBehaviour {
 					float bandValue = 0;
 					float endBandValue = 0;
 					float stepSize = 0;
-					for (int i = 0; i < (byte)StaticVars.cMaxNumRTABands; i++) {
-						int indx = i + memoryNum * (byte)StaticVars.cMaxNumRTABands;
+					for (int i = 0; i < StaticVars.cMaxNumRTABands; i++) {
+						int indx = i + memoryNum * StaticVars.cMaxNumRTABands;
 						// "DM Series" files carry values only every fourth band; the three between
 						// are linearly interpolated. Example: 10 and 18 give step 2, yielding 10,
 						// 12, 14, 16, then 18 at the next anchor.
@@ -206,8 +206,8 @@ public class Persister : MonoBehaviour {
 					}
 				}
 				else {
-					for (int i = 0; i < (byte)StaticVars.cMaxNumRTABands; i++) {
-						int indx = i + memoryNum * (byte)StaticVars.cMaxNumRTABands;
+					for (int i = 0; i < StaticVars.cMaxNumRTABands; i++) {
+						int indx = i + memoryNum * StaticVars.cMaxNumRTABands;
 						instance.RecallMemory [memoryNum, i] = (float)Convert.ToDouble (bandList[indx].Attributes["value"].Value);
 					}
 				}
@@ -236,7 +236,7 @@ public class Persister : MonoBehaviour {
 			memoryNode.Attributes.Append(presetAttr);
 			rootElement.AppendChild(memoryNode);
 			XmlNode bandsNode = xmlDocument.CreateElement("bands");
-			for (int j = 0; j < (byte)StaticVars.cMaxNumRTABands; j++) {
+			for (int j = 0; j < StaticVars.cMaxNumRTABands; j++) {
 				XmlNode bandNode = xmlDocument.CreateElement("band");
 				XmlAttribute numberAttr = xmlDocument.CreateAttribute("number");
 				numberAttr.Value = j.ToString();

@@ -53,7 +53,6 @@ public class RTAModifier : MonoBehaviour
     private const byte cSixthOctave = 1;
     private const byte cTwelvethOctave = 2;
     private int memoryToSave = -1;
-    private readonly int i;
 
     public string resourceName = "Backgrounds";
     /// <summary>
@@ -325,10 +324,10 @@ public class RTAModifier : MonoBehaviour
                                 // maps to height 0 and anything below clamps to 0. Example at
                                 // scale 12: 12*20*log10(22) ≈ 322.1; a raw 44 gives
                                 // 12*20*log10(44) ≈ 394.4, so the bar is about 72.3 high.
-                                tmp_scaledIniData = (float)actualScaledB * (20f * (float)Math.Log10(22));
+                                tmp_scaledIniData = actualScaledB * (20f * (float)Math.Log10(22));
                             }
                             //Update scaled data
-                            tmp_scaledConvertedData = (float)actualScaledB * (20f * (float)Math.Log10((float)Persister.instance.rtaData[(4 * i) + 3])) - tmp_scaledIniData;
+                            tmp_scaledConvertedData = actualScaledB * (20f * (float)Math.Log10(Persister.instance.rtaData[(4 * i) + 3])) - tmp_scaledIniData;
                             RTAOutputArray[i] = (tmp_scaledConvertedData >= 0) ? tmp_scaledConvertedData : 0;
                         }
                     }
@@ -340,10 +339,10 @@ public class RTAModifier : MonoBehaviour
                             //Get first band (22Hz) from data (2nd octave is used to capture 22Hz value as it is floor(22.45))
                             if (tmp_scaledIniData == 0)
                             {
-                                tmp_scaledIniData = (float)actualScaledB * (20f * (float)Math.Log10(22));
+                                tmp_scaledIniData = actualScaledB * (20f * (float)Math.Log10(22));
                             }
                             //Update scaled data
-                            tmp_scaledConvertedData = (float)actualScaledB * (20f * (float)Math.Log10((float)Persister.instance.rtaData[(2 * i) + 1])) - tmp_scaledIniData;
+                            tmp_scaledConvertedData = actualScaledB * (20f * (float)Math.Log10(Persister.instance.rtaData[(2 * i) + 1])) - tmp_scaledIniData;
                             RTAOutputArray[i] = (tmp_scaledConvertedData >= 0) ? tmp_scaledConvertedData : 0;
                         }
                     }
@@ -355,10 +354,10 @@ public class RTAModifier : MonoBehaviour
                             //Get first band (22Hz) from data
                             if (tmp_scaledIniData == 0)
                             {
-                                tmp_scaledIniData = (float)actualScaledB * (20f * (float)Math.Log10(22));
+                                tmp_scaledIniData = actualScaledB * (20f * (float)Math.Log10(22));
                             }
                             //Update scaled data
-                            tmp_scaledConvertedData = (float)actualScaledB * (20f * (float)Math.Log10((float)Persister.instance.rtaData[i])) - tmp_scaledIniData;
+                            tmp_scaledConvertedData = actualScaledB * (20f * (float)Math.Log10(Persister.instance.rtaData[i])) - tmp_scaledIniData;
                             RTAOutputArray[i] = (tmp_scaledConvertedData >= 0) ? tmp_scaledConvertedData : 0;
                         }
                     }
@@ -376,10 +375,10 @@ public class RTAModifier : MonoBehaviour
                         //Get first band (22Hz) from data
                         if (tmp_scaledIniData == 0)
                         {
-                            tmp_scaledIniData = (float)actualScaledB * (20f * (float)Math.Log10(22));
+                            tmp_scaledIniData = actualScaledB * (20f * (float)Math.Log10(22));
                         }
                         //Update scaled data
-                        tmp_scaledConvertedData = (float)actualScaledB * (20f * (float)Math.Log10((float)Persister.instance.rtaData[i])) - tmp_scaledIniData;
+                        tmp_scaledConvertedData = actualScaledB * (20f * (float)Math.Log10(Persister.instance.rtaData[i])) - tmp_scaledIniData;
                         RTAOutputArray[i] = (tmp_scaledConvertedData >= 0) ? tmp_scaledConvertedData : 0;
                     }
                 }
@@ -760,13 +759,13 @@ public class RTAModifier : MonoBehaviour
                         // Inverse of the store mapping: a stored 0..255 value becomes a 0..325
                         // height, truncated to an int. Bar i samples the same raw index used by
                         // the live view at this resolution.
-                        _MemoryRTAbars[i].preferredHeight = (int)((float)(maxBarSizeOutputRTA) * (Persister.instance.RecallMemory[memory, (4 * i) + 3] / 255f));
+                        _MemoryRTAbars[i].preferredHeight = (int)(maxBarSizeOutputRTA * (Persister.instance.RecallMemory[memory, (4 * i) + 3] / 255f));
                     } else if (Persister.instance.RTAResolution == cSixthOctave)
                     {
-                        _MemoryRTAbars[i].preferredHeight = (int)((float)(maxBarSizeOutputRTA) * (Persister.instance.RecallMemory[memory, (2 * i) + 1] / 255f));
+                        _MemoryRTAbars[i].preferredHeight = (int)(maxBarSizeOutputRTA * (Persister.instance.RecallMemory[memory, (2 * i) + 1] / 255f));
                     } else
                     {
-                        _MemoryRTAbars[i].preferredHeight = (int)((float)(maxBarSizeOutputRTA) * (Persister.instance.RecallMemory[memory, i] / 255f));
+                        _MemoryRTAbars[i].preferredHeight = (int)(maxBarSizeOutputRTA * (Persister.instance.RecallMemory[memory, i] / 255f));
                     }
                 }
             }

@@ -60,7 +60,7 @@ public class StaticVars {
 		polarityChecker,
 		oscilloscope
 	};
-	public static float updateTimeout = (float)0.5;//seconds
+	public static float updateTimeout = 0.5f;//seconds
 
 	public const byte cMaxCommRetries = 5;
 	public const float cMinMicGain = 0f;

@@ -67,9 +67,8 @@ public class ViewSelectorPanel : MonoBehaviour {
 
 		tempTexture = Resources.Load ("voltageMeterSelectorOn") as Texture2D;
 		Sprite selectorOnImage = Sprite.Create (tempTexture, new Rect (0, 0, tempTexture.width, tempTexture.height), Vector2.zero);
-		StaticVars.ActiveView currView = Persister.instance.currentView;
 
-		voltageMeterSelector.image.sprite = (currView == StaticVars.ActiveView.voltageMeter) ? selectorOnImage : selectorOffImage;
+		voltageMeterSelector.image.sprite = (Persister.instance.currentView == StaticVars.ActiveView.voltageMeter) ? selectorOnImage : selectorOffImage;
 
 		tempTexture = Resources.Load ("RTASelectorOff") as Texture2D;
 		Sprite selectorOffRTAImage = Sprite.Create (tempTexture, new Rect (0, 0, tempTexture.width, tempTexture.height), Vector2.zero);
