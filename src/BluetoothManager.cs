@@ -317,7 +317,7 @@ public class BluetoothManager : MonoBehaviour
         _deviceAddress = _devicesAddresses[index];
         SetState(States.Connect, 0.5f);
     }
-    #region Private functions
+    #region Public functions
 
     public void mustReconnectBluetoothInterface(bool state)
     {
